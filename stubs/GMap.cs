@@ -61,10 +61,6 @@ namespace GMap.NET.WindowsForms
         public GMapControl()
         {
             BackColor = Color.DarkSeaGreen;
-            DoubleBuffered = true;
-            // Markers change on the plug-in's threads, so the map repaints twice a second.
-            Timer timer = new Timer { Interval = 500, Enabled = true };
-            timer.Tick += (s, e) => Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)

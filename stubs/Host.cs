@@ -55,7 +55,7 @@ namespace gdGCS
 
         MainView()
         {
-            Text = "Ground control station (stand-in)";
+            Text = "Ground control station";
             ClientSize = new Size(800, 500);
             _dockMap.GDMap.MapControl.Dock = DockStyle.Fill;
             Controls.Add(_dockMap.GDMap.MapControl);
@@ -70,9 +70,14 @@ namespace gdGCS
             TopMenuToolStrip.Items.Add(new ToolStripLabel("Mission OK") { Name = "MissionWarning" });
             SetColors();
             Controls.Add(TopMenuToolStrip);
-            // Mono lays the toolbar out again only when asked, not when an item changes its own width.
-            Timer layout = new Timer { Interval = 500, Enabled = true };
-            layout.Tick += (s, e) => TopMenuToolStrip.PerformLayout();
+            // Mono neither lays the toolbar out again when an item changes its width, nor repaints the map on
+            // Invalidate (and markers change on the plug-in's threads): both are redone twice a second.
+            Timer refresh = new Timer { Interval = 500, Enabled = true };
+            refresh.Tick += (s, e) =>
+            {
+                TopMenuToolStrip.PerformLayout();
+                _dockMap.GDMap.MapControl.Refresh();
+            };
         }
 
         // A dark toolbar by day and a light one by night, so that the plug-in's text stays readable.

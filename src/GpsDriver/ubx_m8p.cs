@@ -65,7 +65,7 @@ namespace RtkInjectPlugin.GpsDriver
             return frame;
         }
 
-        /// <summary>Field i of three 4-byte values from offset at, in unit, plus its 1-byte high-precision part from hpAt.</summary>
+        /// <summary>The i-th of three 4-byte values at offset at, plus its high-precision byte at hpAt.</summary>
         static double Precise(byte[] p, int at, int hpAt, int i, double unit, double hpUnit)
         {
             return BitConverter.ToInt32(p, at + 4 * i) * unit + (sbyte)p[hpAt + i] * hpUnit;

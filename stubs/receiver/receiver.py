@@ -44,13 +44,14 @@ n = 0
 while os.path.exists('/dev/ttyACM%d' % n):
     n += 1
 port, other, byid = '/dev/ttyACM%d' % n, '/tmp/receiver-ttyACM%d' % n, '/dev/serial/by-id/usb-u-blox_AG_-_www.u-blox.com_u-blox_GNSS_receiver-if00'
+# The by-id link comes first, so that it is there when the port appears.
+os.makedirs(os.path.dirname(byid), exist_ok=True)
+os.symlink('../../ttyACM%d' % n, byid)
 socat = subprocess.Popen(['socat', 'pty,raw,echo=0,link=' + port, 'pty,raw,echo=0,link=' + other])
 signal.signal(signal.SIGTERM, lambda *a: sys.exit())
 try:
     while not os.path.exists(other):
         time.sleep(0.1)
-    os.makedirs(os.path.dirname(byid), exist_ok=True)
-    os.symlink('../../ttyACM%d' % n, byid)
     print('receiver on', port, flush=True)
     out = os.open(other, os.O_RDWR | os.O_NOCTTY)
     start = time.time()
@@ -70,7 +71,6 @@ try:
         os.write(out, ubx(1, 7, pvt) + ubx(1, 0x3B, svin) + ubx(6, 0x71, tmode) + b'$GNTXT,01,01,02,stand-in*00\r\n' + corrections)
         time.sleep(1)
 finally:
-    if os.path.lexists(byid):
-        os.remove(byid)
+    os.remove(byid)
     socat.terminate()
     socat.wait()
