@@ -75,7 +75,10 @@ namespace RtkInjectPlugin.GpsDriver
         public class ubx_nav_svin
         {
             readonly byte[] p;
-            public ubx_nav_svin(byte[] payload) { p = payload; }
+            public ubx_nav_svin(byte[] payload)
+            {
+                p = payload;
+            }
 
             public uint dur => BitConverter.ToUInt32(p, 8);
             /// <summary>Mean accuracy in 0.1 mm.</summary>
@@ -105,7 +108,10 @@ namespace RtkInjectPlugin.GpsDriver
             }
 
             readonly byte[] p;
-            public ubx_cfg_tmode3(byte[] payload) { p = payload; }
+            public ubx_cfg_tmode3(byte[] payload)
+            {
+                p = payload;
+            }
 
             public ushort flags => BitConverter.ToUInt16(p, 2);
 
