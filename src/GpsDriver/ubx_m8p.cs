@@ -65,10 +65,13 @@ namespace RtkInjectPlugin.GpsDriver
             return frame;
         }
 
-        /// <summary>The i-th of three 4-byte values at offset at, plus its high-precision byte at hpAt.</summary>
-        static double Precise(byte[] p, int at, int hpAt, int i, double unit, double hpUnit)
+        /// <summary>Three 4-byte values from offset at, each plus its high-precision byte from hpAt.</summary>
+        static double[] Precise(byte[] p, int at, int hpAt, double unit, double hpUnit)
         {
-            return BitConverter.ToInt32(p, at + 4 * i) * unit + (sbyte)p[hpAt + i] * hpUnit;
+            double[] values = new double[3];
+            for (int i = 0; i < 3; i++)
+                values[i] = BitConverter.ToInt32(p, at + 4 * i) * unit + (sbyte)p[hpAt + i] * hpUnit;
+            return values;
         }
 
         /// <summary>NAV-SVIN (0x01 0x3B): survey-in state.</summary>
@@ -90,7 +93,7 @@ namespace RtkInjectPlugin.GpsDriver
             /// <summary>Mean position in ECEF metres: centimetres plus 0.1 mm parts.</summary>
             public double[] getECEF()
             {
-                return new[] { Precise(p, 12, 24, 0, 0.01, 1e-4), Precise(p, 12, 24, 1, 0.01, 1e-4), Precise(p, 12, 24, 2, 0.01, 1e-4) };
+                return Precise(p, 12, 24, 0.01, 1e-4);
             }
         }
 
@@ -120,12 +123,15 @@ namespace RtkInjectPlugin.GpsDriver
             {
                 if ((flags & 0xFF) != (ushort)modeflags.FixedMode)
                     return null;
-                // Z or height: centimetres plus 0.1 mm.
-                double zOrAlt = Precise(p, 4, 16, 2, 0.01, 1e-4);
+                // X, Y, Z in centimetres plus 0.1 mm; with LLA the third is the height in the same units.
+                double[] ecef = Precise(p, 4, 16, 0.01, 1e-4);
                 if ((flags & (ushort)modeflags.LLA) != 0)
-                    return new PointLatLngAlt(Precise(p, 4, 16, 0, 1e-7, 1e-9), Precise(p, 4, 16, 1, 1e-7, 1e-9), zOrAlt);
+                {
+                    double[] latLon = Precise(p, 4, 16, 1e-7, 1e-9);
+                    return new PointLatLngAlt(latLon[0], latLon[1], ecef[2]);
+                }
                 double[] pos = new double[3];
-                rtcm3.ecef2pos(new[] { Precise(p, 4, 16, 0, 0.01, 1e-4), Precise(p, 4, 16, 1, 0.01, 1e-4), zOrAlt }, ref pos);
+                rtcm3.ecef2pos(ecef, ref pos);
                 return new PointLatLngAlt(pos[0] * (180 / Math.PI), pos[1] * (180 / Math.PI), pos[2]);
             }
         }

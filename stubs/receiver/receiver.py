@@ -40,13 +40,13 @@ f = 1 / 298.257223563
 la, lo = math.radians(LAT), math.radians(LON)
 n = 6378137.0 / math.sqrt(1 - f * (2 - f) * math.sin(la) ** 2)
 ecef = [split(v, 1e-4) for v in ((n + HEIGHT) * math.cos(la) * math.cos(lo), (n + HEIGHT) * math.cos(la) * math.sin(lo), (n * (1 - f) ** 2 + HEIGHT) * math.sin(la))]
-n = 0
-while os.path.exists('/dev/ttyACM%d' % n):
-    n += 1
-port, other, byid = '/dev/ttyACM%d' % n, '/tmp/receiver-ttyACM%d' % n, '/dev/serial/by-id/usb-u-blox_AG_-_www.u-blox.com_u-blox_GNSS_receiver-if00'
+acm = 0
+while os.path.exists('/dev/ttyACM%d' % acm):
+    acm += 1
+port, other, byid = '/dev/ttyACM%d' % acm, '/tmp/receiver-ttyACM%d' % acm, '/dev/serial/by-id/usb-u-blox_AG_-_www.u-blox.com_u-blox_GNSS_receiver-if00'
 # The by-id link comes first, so that it is there when the port appears.
 os.makedirs(os.path.dirname(byid), exist_ok=True)
-os.symlink('../../ttyACM%d' % n, byid)
+os.symlink('../../ttyACM%d' % acm, byid)
 socat = subprocess.Popen(['socat', 'pty,raw,echo=0,link=' + port, 'pty,raw,echo=0,link=' + other])
 signal.signal(signal.SIGTERM, lambda *a: sys.exit())
 try:
