@@ -104,10 +104,12 @@ namespace RtkInjectPlugin
                 // negative offset.
                 int posY = (text_size.Height > controlHeight) ? 0 : (int)Math.Floor(Math.Abs(controlHeight - text_size.Height) * 0.5f) + 2;
 
-                g.DrawString(text_Line, font, new SolidBrush(textColor), posX, posY);
+                using (SolidBrush brush = new SolidBrush(textColor))
+                    g.DrawString(text_Line, font, brush, posX, posY);
 
                 posX += text_size.Width + 10;
             }
+            font.Dispose();
 
             // Drawing changes the width, so the item grows or shrinks with the number of columns.
             this.Width = posX + 3;

@@ -243,7 +243,7 @@ namespace RtkInjectPlugin
             // overlay on every update.
             if (LastValidPosition != pointLatLngAlt)
             {
-                UpdateMapMarkers(pointLatLngAlt);
+                MainView.GetInstance().Invoke((MethodInvoker)(() => { UpdateMapMarkers(pointLatLngAlt); }));
             }
             LastValidPosition = pointLatLngAlt;
             ToggleText(sb.ToString());

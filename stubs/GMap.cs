@@ -1,7 +1,9 @@
 // Stand-in for the map library GMap.NET: points, overlays and markers, and a map control that is only a
 // renderer stand-in (no tiles: each marker is painted at the middle of the control, its position beside it).
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace GMap.NET
@@ -26,7 +28,7 @@ namespace GMap.NET.WindowsForms
 {
     public class GMapOverlay
     {
-        public List<GMapMarker> Markers = new List<GMapMarker>();
+        public ObservableCollection<GMapMarker> Markers = new ObservableCollection<GMapMarker>();
 
         public GMapOverlay(string id)
         {

@@ -165,7 +165,10 @@ public class HostTests
         Assert.Same(Icons.sat_red, Host.Rtk.RtkImage);
         Assert.Equal(new PointLatLng(47.5, 8.5), Host.Marker);
 
+        bool offUi = false;
+        MainView._dockMap.GDMap.MapControl.Overlays.Single().Markers.CollectionChanged += (s, e) => offUi |= Host.View.InvokeRequired;
         Host.Feed(Svin(120, 90, 240, 1, 0, Ecef));
+        Assert.False(offUi);
         Assert.Equal(47.3977419, Host.Value("Lat/X: "), 7);
         Assert.Equal(8.5455938, Host.Value("Lng/Y: "), 7);
         Assert.Equal(488, Host.Value("Alt/Z: "), 3);
