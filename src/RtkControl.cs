@@ -79,6 +79,7 @@ namespace RtkInjectPlugin
         private void DrawTextInfo(Graphics g, string textLine)
         {
             Font font = new Font("Arial", 7.5f);
+            SolidBrush brush = new SolidBrush(textColor);
             // Lines are drawn in columns of two. Five lines give three columns, and the last
             // column holds one line.
             string[] line_splits = textLine.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -104,12 +105,12 @@ namespace RtkInjectPlugin
                 // negative offset.
                 int posY = (text_size.Height > controlHeight) ? 0 : (int)Math.Floor(Math.Abs(controlHeight - text_size.Height) * 0.5f) + 2;
 
-                using (SolidBrush brush = new SolidBrush(textColor))
-                    g.DrawString(text_Line, font, brush, posX, posY);
+                g.DrawString(text_Line, font, brush, posX, posY);
 
                 posX += text_size.Width + 10;
             }
             font.Dispose();
+            brush.Dispose();
 
             // Drawing changes the width, so the item grows or shrinks with the number of columns.
             this.Width = posX + 3;
