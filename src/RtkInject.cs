@@ -339,19 +339,19 @@ namespace RtkInjectPlugin
 
             // The control goes just before the "MissionWarning" item when it exists, otherwise at
             // the end of the strip.
-            int wamrning_idx = -1;
+            int warning_idx = -1;
             for (int i = 0; i < gGCSMainView.TopMenuToolStrip.Items.Count; i++)
             {
                 if (gGCSMainView.TopMenuToolStrip.Items[i].Name == "MissionWarning")
                 {
-                    wamrning_idx = i;
+                    warning_idx = i;
                     break;
                 }
             }
 
-            if (wamrning_idx >= 0)
+            if (warning_idx >= 0)
             {
-                gGCSMainView.TopMenuToolStrip.Items.Insert(wamrning_idx, rtkControl);
+                gGCSMainView.TopMenuToolStrip.Items.Insert(warning_idx, rtkControl);
             }
             else
             {

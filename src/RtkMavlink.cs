@@ -20,9 +20,9 @@ namespace RtkInjectPlugin
             if (rtcm_message)
             {
                 UasGpsRtcmData gpsRtcmData = new UasGpsRtcmData();
-                int chunckSize = 180;
+                int chunkSize = 180;
 
-                int sendChunks = (length % chunckSize) == 0 ? length / chunckSize + 1 : length / chunckSize + 1;
+                int sendChunks = (length % chunkSize) == 0 ? length / chunkSize + 1 : length / chunkSize + 1;
                 // At most 4 chunks are sent, because the fragment index field holds only 2 bits.
                 // Data beyond 720 bytes is not sent.
                 if (sendChunks >= 4)
@@ -46,9 +46,9 @@ namespace RtkInjectPlugin
 
                     // Each chunk gets a new full-size buffer. The last chunk is zero-padded and
                     // Len holds its real size.
-                    gpsRtcmData.Data = new byte[chunckSize];
-                    int _len = System.Math.Min(length - (chunkIndex * chunckSize), chunckSize);
-                    System.Array.Copy(data, (chunkIndex * chunckSize), gpsRtcmData.Data, 0, _len);
+                    gpsRtcmData.Data = new byte[chunkSize];
+                    int _len = System.Math.Min(length - (chunkIndex * chunkSize), chunkSize);
+                    System.Array.Copy(data, (chunkIndex * chunkSize), gpsRtcmData.Data, 0, _len);
 
                     gpsRtcmData.Len = (byte)_len;
                     connection.SendMessage(gpsRtcmData);
@@ -58,17 +58,17 @@ namespace RtkInjectPlugin
             else
             {
                 UasGpsInjectData gpsInjectData = new UasGpsInjectData();
-                int chunckSize = 110;
+                int chunkSize = 110;
 
                 // Non-RTCM data is sent in 110-byte chunks with no limit on the chunk count. For
                 // example, 250 bytes give 3 messages of 110, 110 and 30 bytes.
-                int sendChunks = (length % chunckSize) == 0 ? length / chunckSize : length / chunckSize + 1;
+                int sendChunks = (length % chunkSize) == 0 ? length / chunkSize : length / chunkSize + 1;
 
                 for (int chunkIndex = 0; chunkIndex < sendChunks; chunkIndex++)
                 {
-                    gpsInjectData.Data = new byte[chunckSize];
-                    int _len = System.Math.Min(length - (chunkIndex * chunckSize), chunckSize);
-                    System.Array.Copy(data, (chunkIndex * chunckSize), gpsInjectData.Data, 0, _len);
+                    gpsInjectData.Data = new byte[chunkSize];
+                    int _len = System.Math.Min(length - (chunkIndex * chunkSize), chunkSize);
+                    System.Array.Copy(data, (chunkIndex * chunkSize), gpsInjectData.Data, 0, _len);
 
                     gpsInjectData.Len = (byte)_len;
                     gpsInjectData.TargetComponent = connection.ComponentId;
