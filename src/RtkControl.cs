@@ -28,7 +28,7 @@ namespace RtkInjectPlugin
             {
                 // Compares references, so only assigning a different bitmap object triggers a
                 // repaint.
-                if (!System.Object.ReferenceEquals(m_icon, value))
+                if (!ReferenceEquals(m_icon, value))
                 {
                     m_icon = value;
                     this.Invalidate();
@@ -55,7 +55,7 @@ namespace RtkInjectPlugin
         }
 
         private Color textColor = Color.White;
-        public RtkControl() : base()
+        public RtkControl()
         {
         }
 

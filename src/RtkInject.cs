@@ -59,10 +59,10 @@ namespace RtkInjectPlugin
             if (!portName.StartsWith("COM"))
                 return portName;
             string fix = "COM";
-            foreach (char c in portName.Substring(3).ToCharArray())
+            foreach (char c in portName.Substring(3))
             {
                 if (Char.IsDigit(c))
-                    fix += c.ToString();
+                    fix += c;
             }
             return fix;
         }
@@ -74,7 +74,7 @@ namespace RtkInjectPlugin
             {
                 // The names are normalized in the same way as in the device manager so that they
                 // match the device captions.
-                string[] port_names = SerialPort.GetPortNames().Select(p => p.TrimEnd(Array.Empty<char>())).Select(FixBlueToothPortNameBug).ToArray();
+                string[] port_names = SerialPort.GetPortNames().Select(p => p.TrimEnd()).Select(FixBlueToothPortNameBug).ToArray();
                 // Only ports whose device description or ID identifies a positioning receiver are
                 // returned. Any query failure gives an empty list.
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'");
@@ -111,7 +111,7 @@ namespace RtkInjectPlugin
             {
                 if (!si.IsConnected)
                 {
-                    HashSet<string> curP = new HashSet<string>(SerialPort.GetPortNames().Select(p => p.TrimEnd(Array.Empty<char>())));
+                    HashSet<string> curP = new HashSet<string>(SerialPort.GetPortNames().Select(p => p.TrimEnd()));
                     if (!curP.SetEquals(preP))
                     {
                         preP = curP;
@@ -218,7 +218,7 @@ namespace RtkInjectPlugin
                     double[] pos = new double[3];
                     // Converts the surveyed ECEF position to latitude and longitude in radians,
                     // then to degrees for display.
-                    RtkInjectPlugin.GpsDriver.rtcm3.ecef2pos(e.ubxsvin.getECEF(), ref pos);
+                    rtcm3.ecef2pos(e.ubxsvin.getECEF(), ref pos);
                     sb.AppendLine("Lat/X: " + (pos[0] * (180 / Math.PI)));
                     sb.AppendLine("Lng/Y: " + (pos[1] * (180 / Math.PI)));
                     sb.AppendLine("Alt/Z: " + pos[2]);
