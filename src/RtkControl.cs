@@ -84,28 +84,28 @@ namespace RtkInjectPlugin
             // column holds one line.
             string[] line_splits = textLine.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-            int splitLength = (int)Math.Ceiling(line_splits.Length * 0.5f);
+            int columnCount = (int)Math.Ceiling(line_splits.Length * 0.5f);
             int posX = ImageWidth + 3;
             int index = 0;
-            for (int i = 0; i < splitLength; i++)
+            for (int i = 0; i < columnCount; i++)
             {
-                string text_Line = "";
+                string columnText = "";
                 if (index >= line_splits.Length - 1)
                 {
-                    text_Line = line_splits[index];
+                    columnText = line_splits[index];
                 }
                 else
                 {
-                    text_Line = line_splits[index] + "\n" + line_splits[index + 1];
+                    columnText = line_splits[index] + "\n" + line_splits[index + 1];
                     index += 2;
                 }
 
-                Size text_size = TextRenderer.MeasureText(text_Line, font);
+                Size text_size = TextRenderer.MeasureText(columnText, font);
                 // Text taller than the control is drawn from the top instead of being given a
                 // negative offset.
                 int posY = (text_size.Height > controlHeight) ? 0 : (int)Math.Floor(Math.Abs(controlHeight - text_size.Height) * 0.5f) + 2;
 
-                g.DrawString(text_Line, font, brush, posX, posY);
+                g.DrawString(columnText, font, brush, posX, posY);
 
                 posX += text_size.Width + 10;
             }

@@ -106,15 +106,15 @@ namespace RtkInjectPlugin
         /// </summary>
         private void DeviceManager()
         {
-            HashSet<string> preP = new HashSet<string>();
+            HashSet<string> previousPorts = new HashSet<string>();
             while (deviceManagerThreadRun)
             {
                 if (!si.IsConnected)
                 {
-                    HashSet<string> curP = new HashSet<string>(SerialPort.GetPortNames().Select(p => p.TrimEnd()));
-                    if (!curP.SetEquals(preP))
+                    HashSet<string> currentPorts = new HashSet<string>(SerialPort.GetPortNames().Select(p => p.TrimEnd()));
+                    if (!currentPorts.SetEquals(previousPorts))
                     {
-                        preP = curP;
+                        previousPorts = currentPorts;
                         try
                         {
                             string[] portNames = GetValidPortNames();
