@@ -22,7 +22,8 @@ namespace RtkInjectPlugin
                 UasGpsRtcmData gpsRtcmData = new UasGpsRtcmData();
                 int chunkSize = 180;
 
-                int sendChunks = (length % chunkSize) == 0 ? length / chunkSize + 1 : length / chunkSize + 1;
+                // An exact multiple of the chunk size ends with an empty chunk.
+                int sendChunks = length / chunkSize + 1;
                 // At most 4 chunks are sent, because the fragment index field holds only 2 bits.
                 // Data beyond 720 bytes is not sent.
                 if (sendChunks >= 4)
